@@ -13,7 +13,7 @@ namespace System.Management
     {
         public WqlEventQuery(string queryString) { QueryString = queryString; }
 
-        public string QueryString { get; }
+        internal string QueryString { get; }
     }
 
     public class PropertyData
