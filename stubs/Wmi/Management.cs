@@ -77,7 +77,11 @@ namespace System.Management
             foreach (string file in Directory.GetFiles("disks"))
             {
                 var disk = new ManagementObject();
-                foreach (string line in File.ReadAllLines(file))
+                string[] lines;
+                // A file removed since GetFiles is a disk already gone.
+                try { lines = File.ReadAllLines(file); }
+                catch (IOException) { continue; }
+                foreach (string line in lines)
                 {
                     int eq = line.IndexOf('=');
                     if (eq > 0) disk.Values[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
