@@ -188,20 +188,29 @@ namespace LanteNex.Tests
             Assert.Empty(Rows());
         }
 
+        private static void Run(string file, string arguments) =>
+            Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardError = true }).WaitForExit();
+
         [Fact]
-        public void LogsReachTheGatewayEvery30SecondsAndStayWhileItIsDown()
+        public void LogsReachOnlyATrustedGatewayEvery30SecondsAndStayUntilThen()
         {
-            Start();
-            Insert(Db, "Mount");
-            Insert(Db, "Unmount");
-
-            WaitFor(() => Logged("Log gönderme hatası"), 40);
-            Assert.Equal(2, Rows().Count);
-
-            string received = Path.Combine(_work, "received.jsonl");
-            var gateway = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Bin, "gateway.py")}\" \"{received}\"") { UseShellExecute = false });
+            // Mono's user trust store lies under XDG_CONFIG_HOME: one of the test's own, empty at first.
+            string oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _work);
+            string received = Path.Combine(_work, "received.jsonl"), cert = Path.Combine(_work, "gateway.pem"), key = Path.Combine(_work, "gateway-key.pem");
+            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -days 1 -keyout \"{key}\" -out \"{cert}\"");
+            var gateway = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Bin, "gateway.py")}\" \"{received}\" \"{cert}\" \"{key}\"") { UseShellExecute = false });
             try
             {
+                Start();
+                Insert(Db, "Mount");
+                Insert(Db, "Unmount");
+
+                WaitFor(() => Logged("Log gönderme hatası"), 40);
+                Assert.Equal(2, Rows().Count);
+                Assert.False(File.Exists(received));
+
+                Run("cert-sync", $"--quiet --user \"{cert}\"");
                 WaitFor(() => File.Exists(received), 40);
                 WaitFor(() => Rows().Count == 0, 5);
             }
@@ -209,6 +218,7 @@ namespace LanteNex.Tests
             {
                 gateway.Kill();
                 gateway.WaitForExit();
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfig);
             }
 
             var body = JObject.Parse(File.ReadAllLines(received).Single());

@@ -86,6 +86,11 @@ namespace ValdeTra.Tests
 
             Assert.Equal(4, Get(Services + "hwdatacard", "Start"));
             Assert.Equal("Block", Get(Obvelor, "USB3GStat"));
+
+            Program.Main(new[] { "USB3GFREE" });
+
+            Assert.Equal(3, Get(Services + "hwdatacard", "Start"));
+            Assert.Equal("Free", Get(Obvelor, "USB3GStat"));
         }
 
         [Fact]
@@ -118,8 +123,8 @@ namespace ValdeTra.Tests
             File.Delete(log);
             Set(Services + "USBSTOR", "Start", 4);
 
-            Program.Main(new[] { "USBRON", "3GFREE" });
-            Program.Main(new[] { "USBRON", "3GFREE" });
+            Program.Main(new[] { "USBRON", "USB3GFREE" });
+            Program.Main(new[] { "USBRON", "USB3GFREE" });
 
             Assert.Equal(3, Get(Services + "USBSTOR", "Start"));
             Assert.Equal("Ronly", Get(Obvelor, "USBStat"));

@@ -4,7 +4,7 @@ namespace ValdeTra
 {
     internal static class Program
     {
-        // Each argument is a policy response as the server sends it, e.g. USBRON or 3GFREE.
+        // Each argument is a policy response as the server sends it, e.g. USBRON or USB3GFREE.
         internal static void Main(string[] args)
         {
             using (RegistryKey hklm = Reg.Hklm())

@@ -70,7 +70,7 @@ namespace ValdeTra
         {
             bool block = response == "USB3GBLOCK";
             // Any other response leaves the modem driver and status untouched.
-            if (!block && response != "3GFREE") return;
+            if (!block && response != "USB3GFREE") return;
 
             RestoreRenamed(hklm, "hwdatacard");
             SetStart(hklm, "hwdatacard", block ? 4 : 3);

@@ -396,7 +396,7 @@ namespace LanteNex
             {
                 using (var handler = new HttpClientHandler
                 {
-                    ServerCertificateCustomValidationCallback = (HttpRequestMessage message, System.Security.Cryptography.X509Certificates.X509Certificate2 cert, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors) => true
+                    ServerCertificateCustomValidationCallback = (HttpRequestMessage message, System.Security.Cryptography.X509Certificates.X509Certificate2 cert, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors) => errors == System.Net.Security.SslPolicyErrors.None
                 })
                 using (var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) })
                 {

@@ -1,16 +1,13 @@
 #!/usr/bin/env python3
 """Stand-in for the log gateway that LanteNex posts to, which these machines lack.
 
-HTTPS on 127.0.0.1:8403 with a self-signed certificate made at start. POST /log_monitoring appends
-the JSON body as one line to the file named on the command line and answers 200; anything else 404.
-Usage: python3 gateway.py RECEIVED_FILE
+HTTPS on 127.0.0.1:8403 with the certificate and key named on the command line. POST /log_monitoring
+appends the JSON body as one line to RECEIVED_FILE and answers 200; anything else 404.
+Usage: python3 gateway.py RECEIVED_FILE CERT_FILE KEY_FILE
 """
 import http.server
-import os
 import ssl
-import subprocess
 import sys
-import tempfile
 
 
 class Handler(http.server.BaseHTTPRequestHandler):
@@ -31,13 +28,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
 
 
 def main():
-    folder = tempfile.mkdtemp()
-    cert, key = os.path.join(folder, "cert.pem"), os.path.join(folder, "key.pem")
-    subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-subj", "/CN=127.0.0.1",
-                    "-days", "1", "-keyout", key, "-out", cert], check=True, capture_output=True)
     server = http.server.HTTPServer(("127.0.0.1", 8403), Handler)
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    context.load_cert_chain(cert, key)
+    context.load_cert_chain(sys.argv[2], sys.argv[3])
     server.socket = context.wrap_socket(server.socket, server_side=True)
     print("gateway listening on https://127.0.0.1:8403", flush=True)
     server.serve_forever()
