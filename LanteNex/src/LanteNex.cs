@@ -26,7 +26,7 @@ namespace LanteNex
         static readonly string connectionString = $"Data Source={dbPath};Version=3;";
 
         private const string _unknown = "Unknown";
-        private static readonly string _errorLogFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceLog.log");
+        private static readonly string _serviceLogFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceLog.log");
         private static readonly object _logFileLock = new object();
         private const int _batchSize = 500;
 
@@ -94,9 +94,9 @@ namespace LanteNex
         {
             try
             {
-                if (File.Exists(_errorLogFilePath))
+                if (File.Exists(_serviceLogFilePath))
                 {
-                    lock (_logFileLock) File.WriteAllText(_errorLogFilePath, string.Empty);
+                    lock (_logFileLock) File.WriteAllText(_serviceLogFilePath, string.Empty);
                     EventLogs($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} - ServiceLog sıfırlandı.");
                 }
             }
@@ -145,9 +145,9 @@ namespace LanteNex
                     if (!Directory.EnumerateFileSystemEntries(legacyDir).Any()) Directory.Delete(legacyDir);
                 }
 
-                string interopInZiipath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SQLite.Interop.dll");
-                if (!File.Exists(interopInZiipath))
-                    EventLogs($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} - SQLite.Interop.dll bulunamadı: {interopInZiipath}");
+                string interopPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SQLite.Interop.dll");
+                if (!File.Exists(interopPath))
+                    EventLogs($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} - SQLite.Interop.dll bulunamadı: {interopPath}");
 
                 bool healthy;
                 using (var conn = new SQLiteConnection(connectionString))
@@ -377,8 +377,8 @@ namespace LanteNex
         {
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(_errorLogFilePath));
-                lock (_logFileLock) File.AppendAllText(_errorLogFilePath, message + Environment.NewLine);
+                Directory.CreateDirectory(Path.GetDirectoryName(_serviceLogFilePath));
+                lock (_logFileLock) File.AppendAllText(_serviceLogFilePath, message + Environment.NewLine);
             }
             catch (Exception ex)
             {
