@@ -396,7 +396,7 @@ namespace LanteNex
             {
                 using (var handler = new HttpClientHandler
                 {
-                    ServerCertificateCustomValidationCallback = (HttpRequestMessage message, System.Security.Cryptography.X509Certificates.X509Certificate2 cert, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors) => errors == System.Net.Security.SslPolicyErrors.None
+                    ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => errors == System.Net.Security.SslPolicyErrors.None
                 })
                 using (var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) })
                 {
@@ -572,9 +572,9 @@ namespace LanteNex
             try
             {
                 using (var partitions = new ManagementObjectSearcher($"ASSOCIATORS OF {{Win32_DiskDrive.DeviceID='{disk["DeviceID"]}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition"))
-                    foreach (ManagementObject partition in partitions.Get().Cast<ManagementObject>())
+                    foreach (ManagementObject partition in partitions.Get())
                     using (var volumes = new ManagementObjectSearcher($"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{partition["DeviceID"]}'}} WHERE AssocClass = Win32_LogicalDiskToPartition"))
-                        foreach (ManagementObject volume in volumes.Get().Cast<ManagementObject>())
+                        foreach (ManagementObject volume in volumes.Get())
                             return volume["DeviceID"]?.ToString()?.Trim();
             }
             catch { return null; }
@@ -585,9 +585,9 @@ namespace LanteNex
             try
             {
                 using (var logical = new ManagementObjectSearcher($"ASSOCIATORS OF {{Win32_LogicalDisk.DeviceID='{drive}'}} WHERE AssocClass = Win32_LogicalDiskToPartition"))
-                    foreach (ManagementObject partition in logical.Get().Cast<ManagementObject>())
+                    foreach (ManagementObject partition in logical.Get())
                     using (var diskDrives = new ManagementObjectSearcher($"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{partition["DeviceID"]}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition"))
-                        foreach (ManagementObject disk in diskDrives.Get().Cast<ManagementObject>())
+                        foreach (ManagementObject disk in diskDrives.Get())
                             return disk;
             }
             catch { return null; }
